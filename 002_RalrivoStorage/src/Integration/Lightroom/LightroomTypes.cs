@@ -1,0 +1,43 @@
+namespace Ralrivo.Storage.Integration.Lightroom;
+
+/// <summary>
+/// Represents the status of a Lightroom catalog.
+/// </summary>
+public enum LightroomCatalogStatus
+{
+    Added,       // New catalog discovered
+    Updated,     // Existing catalog modified
+    NoChanges,   // Existing catalog unchanged
+    /// <summary>
+    /// The record's Error text defaults to empty unless it is set explicitly.
+    /// </summary>
+    Error        // Error reading catalog
+}
+
+/// <summary>
+/// Represents the outcome of a Lightroom catalog analysis.
+/// </summary>
+public sealed record LightroomCatalogResult(
+    string CatalogPath,
+    LightroomCatalogStatus Status,
+    int PhotoCount,
+    string Error = ""
+)
+{
+    /// <summary>
+    /// Photo paths that were newly added to this catalog.
+    /// </summary>
+    public IReadOnlyList<string> AddedPhotoPaths { get; init; }
+
+    /// <summary>
+    /// Total number of photos listed in the catalog (regardless of whether already known).
+    /// </summary>
+    public int TotalPhotoCount { get; init; }
+
+    /// <summary>
+    /// True only for Added or Updated; it reads Status alone, not AddedPhotoPaths or the counts, so
+    /// NoChanges and Error always give false.
+    /// </summary>
+    public bool HasNewPhotos =>
+        Status is LightroomCatalogStatus.Added or LightroomCatalogStatus.Updated;
+}
