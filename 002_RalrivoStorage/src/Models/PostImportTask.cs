@@ -20,5 +20,5 @@ public sealed record PostImportTask(
     /// <summary>
     /// Failed and every other status besides Pending or Running count as finished.
     /// </summary>
-    public bool IsFinished => Status is not (PostImportTaskStatus.Pending or PostImportTaskStatus.Running);
+    public bool IsFinished => Status is not (PostImportTaskStatus.Waiting or PostImportTaskStatus.Running);
 }

@@ -1,20 +1,6 @@
 namespace Ralrivo.Storage.Integration.Lightroom;
 
 /// <summary>
-/// Represents the status of a Lightroom catalog.
-/// </summary>
-public enum LightroomCatalogStatus
-{
-    Added,       // New catalog discovered
-    Updated,     // Existing catalog modified
-    NoChanges,   // Existing catalog unchanged
-    /// <summary>
-    /// The record's Error text defaults to empty unless it is set explicitly.
-    /// </summary>
-    Error        // Error reading catalog
-}
-
-/// <summary>
 /// Represents the outcome of a Lightroom catalog analysis.
 /// </summary>
 public sealed record LightroomCatalogResult(
@@ -39,5 +25,5 @@ public sealed record LightroomCatalogResult(
     /// NoChanges and Error always give false.
     /// </summary>
     public bool HasNewPhotos =>
-        Status is LightroomCatalogStatus.Added or LightroomCatalogStatus.Updated;
+        Status is LightroomCatalogStatus.Created or LightroomCatalogStatus.Updated;
 }
