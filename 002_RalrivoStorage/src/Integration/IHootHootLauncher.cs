@@ -2,7 +2,10 @@ namespace Ralrivo.Storage.Integration;
 
 public interface IHootHootLauncher
 {
-    string GetInstalledExecutablePath();
+    /// <summary>
+    /// Null when HootHoot isn't installed.
+    /// </summary>
+    string? GetInstalledExecutablePath();
 
     Task LaunchAsync(CancellationToken cancellationToken = default);
 
