@@ -162,7 +162,7 @@ public sealed class RalrivoCloudCatalogService : IRalrivoCloudCatalogService
     /// Lists every photo of the folder, with metadata read for <paramref name="described"/> only
     /// (an update needs it just for the photos it adds).
     /// </summary>
-    private static LightroomCatalogManifest Manifest(string root, string catalogPath, LightroomPreset preset, IReadOnlyList<ImportFileResult> all, IReadOnlyList<ImportFileResult> described, CancellationToken cancellationToken)
+    internal static LightroomCatalogManifest Manifest(string root, string catalogPath, LightroomPreset preset, IReadOnlyList<ImportFileResult> all, IReadOnlyList<ImportFileResult> described, CancellationToken cancellationToken)
     {
         var photos = new List<LightroomCatalogPhoto>(described.Count);
         foreach (var photo in described)
