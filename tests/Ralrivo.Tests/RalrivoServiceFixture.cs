@@ -73,7 +73,8 @@ public sealed class RalrivoServiceFixture : IAsyncLifetime
 
         BaseAddress = new Uri($"http://127.0.0.1:{port}/");
         Http = new HttpClient { BaseAddress = BaseAddress, Timeout = TimeSpan.FromSeconds(10) };
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        // dotnet test names the host it runs with; elsewhere "dotnet" is looked up on the PATH.
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         foreach (var argument in new[] { dll, "--urls", BaseAddress.AbsoluteUri.TrimEnd('/'), "--test-control-key", _testControlKey })
             start.ArgumentList.Add(argument);
         _process = Process.Start(start) ?? throw new InvalidOperationException("The Ralrivo service stand-in did not start.");
