@@ -1,7 +1,9 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Input;
 using Ralrivo.Authentication;
 using Ralrivo.Models;
@@ -77,6 +79,7 @@ public sealed class MainWindowViewModel : ViewModelBase
     private readonly SemaphoreSlim _workflowSettingsGate = new(1, 1);
     private TaskCompletionSource<bool>? _largeStorageConfirmation;
     private TaskCompletionSource<NetworkWorkspaceDialogAction>? _networkWorkspaceAction;
+    private readonly List<StorageDeviceItemViewModel> _droppedSources = [];
     private AppSettings _savedSettings = new();
     private StorageDeviceItemViewModel? _selectedDevice;
     private LanguageOption _selectedLanguage = SupportedLanguages[0];
@@ -244,7 +247,7 @@ public sealed class MainWindowViewModel : ViewModelBase
 
     
     public IAsyncRelayCommand RetryPreviewsCommand => _retryPreviewsCommand;
-    public bool IsPreviewQueuePaused => PostImportTasks.Any(item => item.Task.Kind is PostImportTaskKind.LightroomCatalog or PostImportTaskKind.LightroomPreview or PostImportTaskKind.Export && (item.Task.Status == PostImportTaskStatus.Failed || (_lastImportResult is not null && item.Task.Status == PostImportTaskStatus.Cancelled)));
+    public bool IsPreviewQueuePaused => PostImportTasks.Any(item => item.Task.Kind is PostImportTaskKind.CreateCatalog or PostImportTaskKind.BuildPreviews or PostImportTaskKind.ExportJpg && (item.Task.Status == PostImportTaskStatus.Failed || (_lastImportResult is not null && item.Task.Status == PostImportTaskStatus.Cancelled)));
     public bool HasPostImportTasks => PostImportTasks.Count > 0;
     public bool HasSubmittedVideoTasks => PostImportTasks.Any(item => item.Task.Status == PostImportTaskStatus.Submitted);
     public string PostImportQueueSummary => _localization.Format("QueueSummary", PostImportTasks.Count(item => item.Task.IsFinished), PostImportTasks.Count);
@@ -1073,6 +1076,12 @@ public sealed class MainWindowViewModel : ViewModelBase
             {
                 Devices.Add(device);
             }
+            // Folders dropped on the window stay listed beside the cards while they exist.
+            _droppedSources.RemoveAll(source => !Directory.Exists(source.RootPath));
+            foreach (var source in _droppedSources.Where(source => !Devices.Any(device => PathsEqual(device.RootPath, source.RootPath))))
+            {
+                Devices.Add(source);
+            }
             SelectedDevices.Clear();
             foreach (var device in Devices.Where(device => previousRoots.Contains(device.RootPath)))
             {
@@ -1292,7 +1301,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                 ImportProgress = PostImportTasks.Count(item => item.Task.IsFinished) / (double)PostImportTasks.Count;
             }
             var failedWorkflowFolders = result.PostImportTasks
-                .Where(task => task.Kind is PostImportTaskKind.HootHootProxy or PostImportTaskKind.HootHootSmartEdit && task.Status == PostImportTaskStatus.Failed)
+                .Where(task => task.Kind is PostImportTaskKind.CreateProxy or PostImportTaskKind.CreateSmartEdit && task.Status == PostImportTaskStatus.Failed)
                 .ToArray();
             if (failedWorkflowFolders.Length > 0)
             {
@@ -1324,7 +1333,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                 }
             }
             var failedLightroomExports = result.PostImportTasks
-                .Where(task => task.Kind == PostImportTaskKind.Export && task.Status == PostImportTaskStatus.Failed)
+                .Where(task => task.Kind == PostImportTaskKind.ExportJpg && task.Status == PostImportTaskStatus.Failed)
                 .ToArray();
             if (failedLightroomExports.Length > 0)
             {
@@ -1859,7 +1868,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                 BackupOperationStatusText = string.Empty;
                 break;
 
-            case SmartImportPhase.PreparingFile:
+            case SmartImportPhase.SearchingExistingFolder:
                 ImportProgressText = _localization.Get("ProgressRunning");
                 FolderSearchStatusText = _localization.Format(
                     "ProgressSearchingExistingFolder",
@@ -1868,7 +1877,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                 FileImportStatusText = string.Empty;
                 break;
 
-            case SmartImportPhase.PreparingDestinationFolder:
+            case SmartImportPhase.DestinationFolderResolved:
                 FolderSearchStatusText = _localization.Get(
                     progress.UsedPreviousDateFolder
                         ? "ProgressPreviousDateFolderFound"
@@ -1880,7 +1889,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                     progress.DestinationPath);
                 break;
 
-            case SmartImportPhase.CopyingWorkspaceFile:
+            case SmartImportPhase.Importing:
                 FileImportStatusText = _localization.Format(
                     "ProgressImportingFile",
                     progress.Processed + 1,
@@ -1898,7 +1907,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                     progress.CurrentFile);
                 break;
 
-            case SmartImportPhase.CopyingBackupFile:
+            case SmartImportPhase.ImportingBackup:
                 BackupOperationStatusText = _localization.Format(
                     "ProgressImportingBackup",
                     progress.CurrentFile,
@@ -1908,7 +1917,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                             : "PhotoBackupTitle"));
                 break;
 
-            case SmartImportPhase.FileCompleted:
+            case SmartImportPhase.FileProcessed:
                 UpdateLiveSummary(progress);
                 FileImportStatusText = _localization.Format(
                     "ProgressProcessedFile",
@@ -1921,7 +1930,7 @@ public sealed class MainWindowViewModel : ViewModelBase
                 break;
 
 
-            case SmartImportPhase.RunningPostImportWorkflows:
+            case SmartImportPhase.RunningPostImportQueue:
                 UpdatePostImportTasks(progress.PostImportTasks);
                 var running = PostImportTasks.FirstOrDefault(item => item.Task.Status == PostImportTaskStatus.Running);
                 ImportProgressText = running is null
@@ -2466,6 +2475,62 @@ public sealed class MainWindowViewModel : ViewModelBase
         _smartImportCommand.NotifyCanExecuteChanged();
     }
 
+    /// <summary>
+    /// Files and folders may be dropped while nothing is running; the drop itself takes only
+    /// folders.
+    /// </summary>
+    public void HandleDragOver(DragEventArgs eventArgs)
+    {
+        eventArgs.DragEffects = !IsBusy && !_sessionEnded && eventArgs.DataTransfer.Contains(DataFormat.File)
+            ? DragDropEffects.Copy
+            : DragDropEffects.None;
+        eventArgs.Handled = true;
+    }
+
+    /// <summary>
+    /// Each dropped folder becomes an import source listed beside the cards and added to the
+    /// selection; a folder already listed is only selected. Dropped files are ignored.
+    /// </summary>
+    public void HandleFileDrop(DragEventArgs eventArgs)
+    {
+        eventArgs.Handled = true;
+        if (IsBusy || _sessionEnded)
+        {
+            return;
+        }
+
+        var folders = (eventArgs.DataTransfer.TryGetFiles() ?? [])
+            .OfType<IStorageFolder>()
+            .Select(folder => folder.TryGetLocalPath())
+            .Where(path => !string.IsNullOrWhiteSpace(path) && Directory.Exists(path))
+            .Select(path => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path!)));
+        foreach (var folder in folders)
+        {
+            var item = Devices.FirstOrDefault(device => PathsEqual(device.RootPath, folder));
+            if (item is null)
+            {
+                item = new StorageDeviceItemViewModel(
+                    new StorageDeviceInfo
+                    {
+                        RootPath = folder,
+                        VolumeLabel = Path.GetFileName(folder),
+                        IsReady = true
+                    },
+                    _localization,
+                    OpenFolder);
+                _droppedSources.Add(item);
+                Devices.Add(item);
+            }
+
+            if (!SelectedDevices.Contains(item))
+            {
+                SelectedDevices.Add(item);
+            }
+        }
+
+        NotifyDeviceCollectionProperties();
+    }
+
     private bool CanUseAccountActions() => !_sessionEnded && !IsBusy && !IsAccountActionBusy;
 
     /// <summary>
@@ -2846,8 +2911,8 @@ public sealed class MainWindowViewModel : ViewModelBase
 
         var type = _localization.Get(difference.DifferenceKind switch
         {
-            BackupDifferenceKind.Missing => "BackupDifferenceMissing",
-            BackupDifferenceKind.Extra => "BackupDifferenceExtra",
+            BackupDifferenceKind.MissingFromBackup => "BackupDifferenceMissing",
+            BackupDifferenceKind.ExtraInBackup => "BackupDifferenceExtra",
             BackupDifferenceKind.SizeMismatch => "BackupDifferenceSize",
             BackupDifferenceKind.ContentMismatch => "BackupDifferenceContent",
             _ => "BackupDifferenceReadError"
@@ -2894,10 +2959,10 @@ public sealed class MainWindowViewModel : ViewModelBase
             : HootHootProxyCodec.ProResProxy,
         ProxyResolution = Enum.IsDefined(settings.ProxyResolution)
             ? settings.ProxyResolution
-            : HootHootProxyResolution.Scale50,
+            : HootHootProxyResolution.Half,
         ProxyStorageLocation = Enum.IsDefined(settings.ProxyStorageLocation)
             ? settings.ProxyStorageLocation
-            : HootHootProxyStorageLocation.VideoWorkspace
+            : HootHootProxyStorageLocation.PremierePro
     };
 
     /// <summary>

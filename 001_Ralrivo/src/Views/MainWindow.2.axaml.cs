@@ -8,9 +8,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-using Ralrivo.App.Directory;
-using Ralrivo.App.ViewModels;
-using Ralrivo.App.Windows;
 
 namespace Ralrivo.Views
 {

@@ -8,12 +8,6 @@ namespace Ralrivo.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        DataContext = new MainWindowViewModel();
-    }
-
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);

@@ -1,0 +1,64 @@
+using System.Globalization;
+using Avalonia;
+
+namespace Ralrivo.Services;
+
+/// <summary>
+/// Strings for the supported languages (en-US, zh-CN). Every string is also put into the
+/// application's resources under its key, so DynamicResource references follow the language.
+/// A key missing from the chosen language falls back to English, and a key missing everywhere
+/// shows as the key itself.
+/// </summary>
+public sealed partial class LocalizationService : ILocalizationService
+{
+    public const string DefaultLanguageCode = "en-US";
+
+    private static readonly IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> Languages =
+        new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal)
+        {
+            [DefaultLanguageCode] = EnglishStrings!,
+            // The Chinese table comes in its own issue; until then zh-CN shows the English strings.
+            ["zh-CN"] = new Dictionary<string, string>(StringComparer.Ordinal)
+        };
+
+    public event EventHandler? LanguageChanged;
+
+    public string CurrentLanguageCode { get; private set; } = DefaultLanguageCode;
+
+    /// <summary>
+    /// Any Chinese code (zh, zh-Hans, zh-CN…) becomes zh-CN; everything else, blank included,
+    /// becomes en-US, so the result is always a supported language.
+    /// </summary>
+    public static string NormalizeLanguageCode(string? languageCode) =>
+        languageCode?.Trim().StartsWith("zh", StringComparison.OrdinalIgnoreCase) == true
+            ? "zh-CN"
+            : DefaultLanguageCode;
+
+    public string Get(string key) =>
+        Languages[CurrentLanguageCode].TryGetValue(key, out var text) || EnglishStrings.TryGetValue(key, out text)
+            ? text
+            : key;
+
+    public string Format(string key, params object[] arguments) =>
+        string.Format(CultureInfo.GetCultureInfo(CurrentLanguageCode), Get(key), arguments);
+
+    /// <summary>
+    /// The resources are rewritten on every call; LanguageChanged is raised only when the
+    /// language actually changes.
+    /// </summary>
+    public void SetLanguage(string languageCode)
+    {
+        var normalized = NormalizeLanguageCode(languageCode);
+        var changed = normalized != CurrentLanguageCode;
+        CurrentLanguageCode = normalized;
+
+        if (Application.Current is { } application)
+        {
+            foreach (var key in EnglishStrings.Keys)
+                application.Resources[key] = Get(key);
+        }
+
+        if (changed)
+            LanguageChanged?.Invoke(this, EventArgs.Empty);
+    }
+}
