@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Path = Avalonia.Controls.Shapes.Path;
 using Ralrivo.ViewModels;
 
 namespace Ralrivo.Views;
@@ -151,5 +152,90 @@ public partial class MainWindow : Window
         };
         badge.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
         return badge;
+    }
+
+    /// <summary>
+    /// Builds one imported file inside a group: kind, file name (full path in the tooltip), capture
+    /// time and size, the status in its own colour, and the message below when there is one.
+    /// </summary>
+    private static Control BuildImportResultItem()
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto"),
+            RowDefinitions = new RowDefinitions("Auto,Auto"),
+            ColumnSpacing = 10,
+            RowSpacing = 2,
+            Margin = new Thickness(0, 3, 0, 3)
+        };
+
+        var kindText = new TextBlock
+        {
+            Foreground = new ImmutableSolidColorBrush(0xFFB8B8B8),
+            FontSize = 10,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        kindText.Bind(TextBlock.TextProperty, new Binding("KindText"));
+        grid.Children.Add(new Border
+        {
+            Background = new ImmutableSolidColorBrush(0xFF303030),
+            CornerRadius = new CornerRadius(5),
+            Padding = new Thickness(6, 1, 6, 1),
+            MinWidth = 44,
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = kindText
+        });
+
+        var nameText = new TextBlock
+        {
+            Foreground = new ImmutableSolidColorBrush(0xFFE2E2E2),
+            FontSize = 12,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(nameText, 1);
+        nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
+        nameText.Bind(ToolTip.TipProperty, new Binding("FilePath"));
+        grid.Children.Add(nameText);
+
+        var timeAndSize = new TextBlock
+        {
+            Foreground = new ImmutableSolidColorBrush(0xFF9A9A9A),
+            FontSize = 11,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(timeAndSize, 2);
+        timeAndSize.Bind(TextBlock.TextProperty, new MultiBinding
+        {
+            StringFormat = "{0} · {1}",
+            Bindings = { new Binding("CaptureTimeText"), new Binding("SizeText") }
+        });
+        grid.Children.Add(timeAndSize);
+
+        var status = new TextBlock
+        {
+            FontSize = 11,
+            FontWeight = FontWeight.SemiBold,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(status, 3);
+        status.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
+        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        grid.Children.Add(status);
+
+        var message = new TextBlock
+        {
+            FontSize = 10,
+            TextWrapping = TextWrapping.Wrap
+        };
+        Grid.SetRow(message, 1);
+        Grid.SetColumn(message, 1);
+        Grid.SetColumnSpan(message, 3);
+        message.Bind(Visual.IsVisibleProperty, new Binding("HasMessage"));
+        message.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
+        message.Bind(TextBlock.TextProperty, new Binding("Message"));
+        grid.Children.Add(message);
+
+        return grid;
     }
 }
