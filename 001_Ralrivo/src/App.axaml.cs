@@ -15,6 +15,9 @@ using Ralrivo.Storage.Integration.Lightroom;
 using Ralrivo.Storage.Services;
 using Ralrivo.ViewModels;
 using Ralrivo.Views;
+#if RALRIVO_STAND_INS
+using StorageDeviceDetector = Ralrivo.Stubs.Devices.StandInStorageDeviceDetector;
+#endif
 
 namespace Ralrivo;
 
