@@ -5,6 +5,8 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Security.Cryptography;
 namespace Ralrivo.Shared.Authentication;
+// Ralrivo.Storage (the storage library) would otherwise hide MSAL's Storage class here.
+using Storage = Microsoft.Identity.Client.Extensions.Msal.Storage;
 public sealed class RememberedLoginClient
 {
     private static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web);
