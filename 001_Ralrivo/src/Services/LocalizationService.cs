@@ -13,13 +13,10 @@ public sealed partial class LocalizationService : ILocalizationService
 {
     public const string DefaultLanguageCode = "en-US";
 
-    private static readonly IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> Languages =
-        new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal)
-        {
-            [DefaultLanguageCode] = EnglishStrings!,
-            // The Chinese table comes in its own issue; until then zh-CN shows the English strings.
-            ["zh-CN"] = new Dictionary<string, string>(StringComparer.Ordinal)
-        };
+    /// <summary>
+    /// The Chinese table comes in its own issue; until then zh-CN shows the English strings.
+    /// </summary>
+    private static readonly IReadOnlyDictionary<string, string> ChineseStrings = new Dictionary<string, string>(StringComparer.Ordinal);
 
     public event EventHandler? LanguageChanged;
 
@@ -35,7 +32,8 @@ public sealed partial class LocalizationService : ILocalizationService
             : DefaultLanguageCode;
 
     public string Get(string key) =>
-        Languages[CurrentLanguageCode].TryGetValue(key, out var text) || EnglishStrings.TryGetValue(key, out text)
+        (CurrentLanguageCode == "zh-CN" ? ChineseStrings : EnglishStrings).TryGetValue(key, out var text)
+        || EnglishStrings.TryGetValue(key, out text)
             ? text
             : key;
 
