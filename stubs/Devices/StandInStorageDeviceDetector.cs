@@ -49,7 +49,7 @@ public sealed class StandInStorageDeviceDetector(IStorageDeviceDetector realDete
                 IsDeviceHotPlug = true,
                 Evidence = $"Stand-in card from {CardsVariable}",
                 TotalBytes = usedBytes,
-                AvailableBytes = exists ? 0 : null
+                AvailableBytes = null
             });
         }
 

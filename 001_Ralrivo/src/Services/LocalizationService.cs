@@ -11,7 +11,7 @@ namespace Ralrivo.Services;
 /// </summary>
 public sealed partial class LocalizationService : ILocalizationService
 {
-    public const string DefaultLanguageCode = "en-US";
+    private const string DefaultLanguageCode = "en-US";
 
     /// <summary>
     /// The Chinese table comes in its own issue; until then zh-CN shows the English strings.

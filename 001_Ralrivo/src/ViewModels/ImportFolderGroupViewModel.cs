@@ -9,11 +9,18 @@ namespace Ralrivo.ViewModels;
 /// The files of one import that landed in one folder, either a workspace folder or (isBackupGroup)
 /// a backup folder. MainWindow.BuildImportResultGroup binds the header members and Items.
 /// A backup group counts each file by its backup status, a workspace group by its import status.
+/// A file copied under a new name counts as renamed rather than imported; a failed file counts as
+/// skipped (not imported).
 /// </summary>
 public sealed class ImportFolderGroupViewModel : ViewModelBase
 {
     private readonly ILocalizationService _localization;
     private readonly bool _isBackupGroup;
+    private readonly string _folder;
+    private readonly int _importedCount;
+    private readonly int _duplicatesCount;
+    private readonly int _renamedCount;
+    private readonly int _skippedCount;
     private bool _isExpanded;
 
     public ImportFolderGroupViewModel(
@@ -25,19 +32,17 @@ public sealed class ImportFolderGroupViewModel : ViewModelBase
     {
         _localization = localization;
         _isBackupGroup = isBackupGroup;
-        Folder = folder;
+        _folder = folder;
         Items = files
             .Select(file => new ImportResultItemViewModel(file, localization, isBackupGroup))
             .ToArray();
-        OpenFolderCommand = new RelayCommand(() => openFolder(Folder), () => !string.IsNullOrWhiteSpace(Folder));
+        OpenFolderCommand = new RelayCommand(() => openFolder(_folder), () => !string.IsNullOrWhiteSpace(_folder));
 
-        ImportedCount = Items.Count(item => item.Status == ImportFileStatus.Copied && !item.IsRenamed);
-        RenamedCount = Items.Count(item => item.Status == ImportFileStatus.Copied && item.IsRenamed);
-        DuplicatesCount = Items.Count(item => item.Status == ImportFileStatus.AlreadyExists);
-        SkippedCount = Items.Count(item => item.Status == ImportFileStatus.Failed);
+        _importedCount = Items.Count(item => item.Status == ImportFileStatus.Copied && !item.IsRenamed);
+        _renamedCount = Items.Count(item => item.Status == ImportFileStatus.Copied && item.IsRenamed);
+        _duplicatesCount = Items.Count(item => item.Status == ImportFileStatus.AlreadyExists);
+        _skippedCount = Items.Count(item => item.Status == ImportFileStatus.Failed);
     }
-
-    public string Folder { get; }
 
     public IReadOnlyList<ImportResultItemViewModel> Items { get; }
 
@@ -55,31 +60,23 @@ public sealed class ImportFolderGroupViewModel : ViewModelBase
     /// Files that never got a destination (failed before one was chosen) share a group with no
     /// folder.
     /// </summary>
-    public string FolderPath => string.IsNullOrWhiteSpace(Folder) ? _localization.Get("ImportGroupNoFolder") : Folder;
+    public string FolderPath => string.IsNullOrWhiteSpace(_folder) ? _localization.Get("ImportGroupNoFolder") : _folder;
 
-    public int ImportedCount { get; }
+    public bool HasImported => _importedCount > 0;
 
-    public int DuplicatesCount { get; }
+    public bool HasDuplicates => _duplicatesCount > 0;
 
-    public int RenamedCount { get; }
+    public bool HasRenamed => _renamedCount > 0;
 
-    public int SkippedCount { get; }
+    public bool HasSkipped => _skippedCount > 0;
 
-    public bool HasImported => ImportedCount > 0;
+    public string ImportedCountText => _localization.Format("ImportGroupImportedCount", _importedCount);
 
-    public bool HasDuplicates => DuplicatesCount > 0;
+    public string DuplicatesCountText => _localization.Format("ImportGroupDuplicatesCount", _duplicatesCount);
 
-    public bool HasRenamed => RenamedCount > 0;
+    public string RenamedCountText => _localization.Format("ImportGroupRenamedCount", _renamedCount);
 
-    public bool HasSkipped => SkippedCount > 0;
-
-    public string ImportedCountText => _localization.Format("ImportGroupImportedCount", ImportedCount);
-
-    public string DuplicatesCountText => _localization.Format("ImportGroupDuplicatesCount", DuplicatesCount);
-
-    public string RenamedCountText => _localization.Format("ImportGroupRenamedCount", RenamedCount);
-
-    public string SkippedCountText => _localization.Format("ImportGroupSkippedCount", SkippedCount);
+    public string SkippedCountText => _localization.Format("ImportGroupSkippedCount", _skippedCount);
 
     public void RefreshLocalization()
     {
@@ -111,13 +108,12 @@ public sealed class ImportResultItemViewModel : ViewModelBase
         _localization = localization;
         Status = isBackup ? file.BackupStatus ?? ImportFileStatus.Failed : file.Status;
         FilePath = isBackup ? file.BackupFilePath : file.DestinationFilePath;
-        Message = isBackup ? file.BackupMessage : file.Message;
         IsRenamed = Status == ImportFileStatus.Copied
             && !string.IsNullOrEmpty(FilePath)
             && !string.Equals(System.IO.Path.GetFileName(FilePath), System.IO.Path.GetFileName(file.SourcePath), StringComparison.Ordinal);
     }
 
-    public ImportFileResult File { get; }
+    private ImportFileResult File { get; }
 
     public ImportFileStatus Status { get; }
 
@@ -129,12 +125,6 @@ public sealed class ImportResultItemViewModel : ViewModelBase
     public string FileName => string.IsNullOrEmpty(FilePath) ? File.FileName : System.IO.Path.GetFileName(FilePath);
 
     public string FilePath { get; }
-
-    public string SourcePath => File.SourcePath;
-
-    public string Message { get; }
-
-    public bool HasMessage => !string.IsNullOrWhiteSpace(Message);
 
     public string KindText => _localization.Get(File.Kind switch
     {

@@ -6,7 +6,7 @@ namespace Ralrivo.ViewModels;
 /// </summary>
 public static class LightroomCheckoutLink
 {
-    public const string Scheme = "ralrivo";
+    private const string Scheme = "ralrivo";
 
     /// <summary>
     /// Only a ralrivo://checkout link with a plan of 1–64 letters, digits, '-' or '_' counts;

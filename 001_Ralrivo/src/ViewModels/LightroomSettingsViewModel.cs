@@ -14,7 +14,7 @@ public sealed class LightroomSettingsViewModel : ViewModelBase
     /// <summary>
     /// The plan the subscribe button checks out.
     /// </summary>
-    public const string SubscribePlan = "lightroom";
+    private const string SubscribePlan = "lightroom";
 
     private readonly ILocalizationService _localization;
     private readonly IRalrivoCloudCatalogService? _cloudCatalogs;

@@ -10,22 +10,21 @@ namespace Ralrivo.ViewModels;
 /// </summary>
 public sealed class StorageDeviceItemViewModel : ViewModelBase
 {
+    private readonly StorageDeviceInfo _device;
     private readonly ILocalizationService _localization;
 
     public StorageDeviceItemViewModel(StorageDeviceInfo device, ILocalizationService localization, Action<string> openFolder)
     {
-        Device = device;
+        _device = device;
         _localization = localization;
         OpenFolderCommand = new RelayCommand(() => openFolder(RootPath));
     }
 
-    public StorageDeviceInfo Device { get; }
+    public string RootPath => _device.RootPath;
 
-    public string RootPath => Device.RootPath;
+    public string VolumeLabel => _device.VolumeLabel;
 
-    public string VolumeLabel => Device.VolumeLabel;
-
-    public long? TotalBytes => Device.TotalBytes;
+    public long? TotalBytes => _device.TotalBytes;
 
     public IRelayCommand OpenFolderCommand { get; }
 
@@ -33,7 +32,7 @@ public sealed class StorageDeviceItemViewModel : ViewModelBase
     /// The badge shows the kind of source: SD, CF, USB, or the first letters of the name for
     /// anything else.
     /// </summary>
-    public string Initials => Device.Category switch
+    public string Initials => _device.Category switch
     {
         StorageCategory.SdCard => "SD",
         StorageCategory.CompactFlash => "CF",
@@ -52,11 +51,11 @@ public sealed class StorageDeviceItemViewModel : ViewModelBase
     /// </summary>
     public string Details => TotalBytes is { } totalBytes
         ? _localization.Format(
-            Device.AvailableBytes is null ? "DeviceDetails" : "DeviceDetailsWithFree",
-            _localization.Get($"StorageCategory{Device.Category}"),
+            _device.AvailableBytes is null ? "DeviceDetails" : "DeviceDetailsWithFree",
+            _localization.Get($"StorageCategory{_device.Category}"),
             ByteSizeText.Format(totalBytes),
-            ByteSizeText.Format(Device.AvailableBytes ?? 0))
-        : _localization.Get($"StorageCategory{Device.Category}");
+            ByteSizeText.Format(_device.AvailableBytes ?? 0))
+        : _localization.Get($"StorageCategory{_device.Category}");
 
     public void RefreshLocalization()
     {
