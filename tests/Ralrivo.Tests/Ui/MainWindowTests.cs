@@ -5,6 +5,8 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Ralrivo.Components;
 using Ralrivo.Authentication;
 using Ralrivo.Models;
 using Ralrivo.Services;
@@ -148,6 +150,22 @@ public sealed class MainWindowTests
 
         Assert.True(smartEdit.IsChecked);
         Assert.True(host.Settings.Saved.CreateSmartEdit);
+    }
+
+    [AvaloniaFact]
+    public async Task The_title_bar_maximizes_restores_and_closes_the_window()
+    {
+        using var host = new Host(configured: true);
+        await host.StartAsync();
+        var titleBar = host.Window.GetVisualDescendants().OfType<TitleBar>().Single();
+        var maximize = titleBar.FindControl<Button>("MaximizeButton")!;
+
+        host.Click(maximize);
+        Assert.Equal(WindowState.Maximized, host.Window.WindowState);
+        host.Click(maximize);
+        Assert.Equal(WindowState.Normal, host.Window.WindowState);
+        host.Click(titleBar.FindControl<Button>("CloseButton")!);
+        Assert.False(host.Window.IsVisible);
     }
 
     private static StorageDeviceInfo Card(string root, string label, long gigabytes)
