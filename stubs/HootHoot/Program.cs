@@ -1,8 +1,8 @@
 // Stand-in for HootHoot, the video program that makes proxies and smart edits. Started by Ralrivo's
 // HootHootLauncher with a workflow command (RALRIVO_WORKFLOW_COMMAND, answered on the loopback
 // address RALRIVO_WORKFLOW_ACCEPT with the nonce RALRIVO_WORKFLOW_NONCE; see HootHootLauncher.cs),
-// it accepts a command it can read, a "createProxy" or "createSmartEdit" for a media file that
-// exists, and appends it as received to its log (RALRIVO_HOOTHOOT_STANDIN_LOG, or
+// it accepts a command it can read, a "createProxy" or "createSmartEdit" for a media file or a
+// folder of imported media (what Ralrivo's workflow queue hands over) that exists, and appends it as received to its log (RALRIVO_HOOTHOOT_STANDIN_LOG, or
 // hoothoot-standin.log beside itself); any other command it refuses with the reason. It makes no
 // proxies or edits. Started without a command it does nothing, as HootHoot would just open.
 using System.Net.Sockets;
@@ -57,7 +57,7 @@ static string? Check(string command)
     }
 
     var media = node!["mediaPath"]?.GetValue<string>();
-    return string.IsNullOrEmpty(media) || !File.Exists(media)
-        ? $"Cannot read the media file \"{media}\"."
+    return string.IsNullOrEmpty(media) || !(File.Exists(media) || Directory.Exists(media))
+        ? $"Cannot read the media \"{media}\"."
         : null;
 }

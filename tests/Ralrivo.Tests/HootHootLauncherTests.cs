@@ -51,7 +51,7 @@ public sealed class HootHootLauncherTests : IDisposable
         var error = await Assert.ThrowsAsync<InvalidOperationException>(
             () => _launcher.LaunchWorkflowAsync(new HootHootCreateSmartEditCommand { MediaPath = missing }));
 
-        Assert.Equal($"HootHoot refused the command: Cannot read the media file \"{missing}\".", error.Message);
+        Assert.Equal($"HootHoot refused the command: Cannot read the media \"{missing}\".", error.Message);
         Assert.False(File.Exists(Log));
     }
 }

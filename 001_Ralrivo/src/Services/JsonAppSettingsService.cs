@@ -31,14 +31,16 @@ public sealed class JsonAppSettingsService : IAppSettingsService
         _settingsPath = settingsPath;
     }
 
-    public async Task<AppSettings> LoadAsync(CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Reads at once: the main window's view model loads its settings before the window is shown,
+    /// and the window tells the first binding of saved values from the user's changes by that.
+    /// </summary>
+    public Task<AppSettings> LoadAsync(CancellationToken cancellationToken = default)
     {
-        if (!File.Exists(_settingsPath))
-            return new AppSettings();
-
-        await using var stream = File.OpenRead(_settingsPath);
-        return await JsonSerializer.DeserializeAsync<AppSettings>(stream, SerializerOptions, cancellationToken)
-            ?? new AppSettings();
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(File.Exists(_settingsPath)
+            ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllBytes(_settingsPath), SerializerOptions) ?? new AppSettings()
+            : new AppSettings());
     }
 
     /// <summary>
