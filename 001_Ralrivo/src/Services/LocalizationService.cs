@@ -14,9 +14,10 @@ public sealed partial class LocalizationService : ILocalizationService
     private const string DefaultLanguageCode = "en-US";
 
     /// <summary>
-    /// The Chinese table comes in its own issue; until then zh-CN shows the English strings.
+    /// The Chinese table (LocalizationService.ZhCn.cs). A property, not a field copy, so it never
+    /// reads the table before that file's static initialiser has set it up.
     /// </summary>
-    private static readonly IReadOnlyDictionary<string, string> ChineseStrings = new Dictionary<string, string>(StringComparer.Ordinal);
+    private static IReadOnlyDictionary<string, string> ChineseStrings => ZhCnStrings;
 
     public event EventHandler? LanguageChanged;
 
