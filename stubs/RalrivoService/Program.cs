@@ -2,190 +2,178 @@
 // sign-out, refresh of a remembered login) and the Lightroom billing it gates (plan status, leave
 // to build catalogs, preview permits, checkout and portal links). It accepts the stub Entra tokens
 // the app's stand-in token provider issues ("stub-entra." + base64url JSON with the e-mail).
-// State lives in memory. Every account is unpaid; only the test route, which exists only when the
-// program is started with --test-control-key <KEY>, can mark an account paid.
+// State lives in memory. Every account is unpaid; nothing the program is started with or asked
+// can change that: only a test that hosts the stand-in in its own process marks an account paid,
+// by setting its plan in the ServiceState it handed in.
 // Start: dotnet run --project stubs/RalrivoService -- --urls http://127.0.0.1:5080
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using static Replies;
 
-var builder = WebApplication.CreateBuilder(args);
-var app = builder.Build();
-var testControlKey = app.Configuration["test-control-key"];
-var state = new ServiceState();
+RalrivoServiceApp.Build(args, new ServiceState()).Run();
 
-app.MapPost("/auth/sessions", (HttpRequest request, SessionRequest? body) =>
+internal static class RalrivoServiceApp
 {
-    var identity = StubEntraToken.Read(Bearer(request));
-    if (identity is null)
-        return Problem(401, "ENTRA_REAUTHENTICATION_REQUIRED", "The Entra access token is missing, malformed or expired.");
-    if (string.IsNullOrWhiteSpace(body?.InstallationId) || string.IsNullOrWhiteSpace(body.Product))
-        return Problem(400, "INVALID_REQUEST", "installationId and product are required.");
-    lock (state)
+    public static WebApplication Build(string[] args, ServiceState state)
     {
-        var grant = new Grant(Guid.NewGuid(), ServiceState.UserId(identity.Email), identity.Email, identity.TenantId,
-            body.InstallationId, body.Product, body.DeviceName ?? string.Empty, DateTimeOffset.UtcNow.AddDays(30))
-        { Token = ServiceState.NewSecret() };
-        state.Grants[grant.Id] = grant;
-        return Results.Ok(state.StartSession(grant));
-    }
-});
+        var builder = WebApplication.CreateBuilder(args);
+        var app = builder.Build();
 
-app.MapPost("/auth/sessions/heartbeat", (HttpRequest request) =>
-{
-    lock (state)
-    {
-        var (session, refusal) = state.LiveSession(request);
-        if (session is null) return refusal!;
-        session.LeaseExpiresAtUtc = DateTimeOffset.UtcNow + ServiceState.Lease;
-        return Results.Ok(new { leaseExpiresAtUtc = session.LeaseExpiresAtUtc, heartbeatAfterSeconds = ServiceState.HeartbeatAfterSeconds });
-    }
-});
-
-app.MapPost("/auth/sessions/sign-out", (HttpRequest request) =>
-{
-    lock (state)
-    {
-        // Signing out is allowed for any session this service issued, even one already replaced
-        // or expired; it also ends the remembered login the session came from.
-        if (!state.Sessions.TryGetValue(Bearer(request) ?? string.Empty, out var session))
-            return Problem(401, "SESSION_EXPIRED", "The session is unknown or has ended.");
-        session.Status = SessionStatus.Ended;
-        state.Grants.Remove(session.GrantId);
-        if (state.ActiveSessions.TryGetValue(session.UserId, out var active) && active == session.SessionId)
-            state.ActiveSessions.Remove(session.UserId);
-        return Results.NoContent();
-    }
-});
-
-app.MapPost("/auth/sessions/refresh", (RefreshRequest? body) =>
-{
-    lock (state)
-    {
-        if (body is null || string.IsNullOrWhiteSpace(body.PendingRefreshToken) || !state.Grants.TryGetValue(body.RefreshGrantId, out var grant)
-            || grant.ExpiresAtUtc <= DateTimeOffset.UtcNow || grant.InstallationId != body.InstallationId || grant.Product != body.Product)
-            return Problem(401, "REFRESH_TOKEN_INVALID", "The remembered login is no longer valid.");
-        // A retry after a lost answer sends the old token with the same pending one, which is
-        // already the current token; it is answered like the first attempt.
-        var retried = body.RefreshToken == grant.PreviousToken && body.PendingRefreshToken == grant.Token;
-        if (body.RefreshToken != grant.Token && !retried)
-            return Problem(401, "REFRESH_TOKEN_INVALID", "The remembered login is no longer valid.");
-        if (!retried)
+        app.MapPost("/auth/sessions", (HttpRequest request, SessionRequest? body) =>
         {
-            grant.PreviousToken = grant.Token;
-            grant.Token = body.PendingRefreshToken;
-        }
+            var identity = StubEntraToken.Read(Bearer(request));
+            if (identity is null)
+                return Problem(401, "ENTRA_REAUTHENTICATION_REQUIRED", "The Entra access token is missing, malformed or expired.");
+            if (string.IsNullOrWhiteSpace(body?.InstallationId) || string.IsNullOrWhiteSpace(body.Product))
+                return Problem(400, "INVALID_REQUEST", "installationId and product are required.");
+            lock (state)
+            {
+                var grant = new Grant(Guid.NewGuid(), ServiceState.UserId(identity.Email), identity.Email, identity.TenantId,
+                    body.InstallationId, body.Product, body.DeviceName ?? string.Empty, DateTimeOffset.UtcNow.AddDays(30))
+                { Token = ServiceState.NewSecret() };
+                state.Grants[grant.Id] = grant;
+                return Results.Ok(state.StartSession(grant));
+            }
+        });
 
-        return Results.Ok(state.StartSession(grant));
-    }
-});
-
-app.MapGet("/lightroom/access", (HttpRequest request) =>
-{
-    lock (state)
-    {
-        var (session, refusal) = state.LiveSession(request);
-        if (session is null) return refusal!;
-        return state.Plans.TryGetValue(session.UserId, out var plan)
-            ? Results.Ok(new { isActive = true, plan = plan.Name, status = "active", currentPeriodEndUtc = (DateTimeOffset?)plan.CurrentPeriodEndUtc })
-            : Results.Ok(new { isActive = false, plan = "", status = "none", currentPeriodEndUtc = (DateTimeOffset?)null });
-    }
-});
-
-app.MapPost("/lightroom/catalogs/leave", (HttpRequest request, LeaveRequest? body) =>
-{
-    lock (state)
-    {
-        var (session, refusal) = state.LiveSession(request);
-        if (session is null) return refusal!;
-        if (body is null || body.Operation is not ("create" or "update") || string.IsNullOrWhiteSpace(body.Folder) || body.PhotoCount is < 1 or > 100000)
-            return Problem(400, "INVALID_REQUEST", "operation (create or update), folder and a photoCount of 1 to 100,000 are required.");
-        if (!state.Plans.ContainsKey(session.UserId))
-            return PlanRequired();
-        var leaveId = Guid.NewGuid();
-        state.Leaves[leaveId] = new Leave(session.UserId, body.Operation, body.Folder, body.PhotoCount, DateTimeOffset.UtcNow);
-        return Results.Ok(new { leaveId });
-    }
-});
-
-app.MapPost("/lightroom/previews/permit", (HttpRequest request, PermitRequest? body) =>
-{
-    lock (state)
-    {
-        var (session, refusal) = state.LiveSession(request);
-        if (session is null) return refusal!;
-        if (string.IsNullOrWhiteSpace(body?.CatalogPath))
-            return Problem(400, "INVALID_REQUEST", "catalogPath is required.");
-        if (!state.Plans.ContainsKey(session.UserId))
-            return PlanRequired();
-        var permitId = Guid.NewGuid();
-        var expiresAtUtc = DateTimeOffset.UtcNow.AddHours(1);
-        state.Permits[permitId] = new Permit(session.UserId, body.CatalogPath, expiresAtUtc);
-        return Results.Ok(new { permitId, expiresAtUtc });
-    }
-});
-
-app.MapPost("/billing/checkout", (HttpRequest request, CheckoutRequest? body) =>
-{
-    lock (state)
-    {
-        var (session, refusal) = state.LiveSession(request);
-        if (session is null) return refusal!;
-        if (string.IsNullOrWhiteSpace(body?.Plan))
-            return Problem(400, "INVALID_REQUEST", "plan is required.");
-        var id = ServiceState.NewSecret();
-        state.Links[id] = new BillingLink("checkout", session.UserId, session.Email, body.Plan);
-        return Results.Ok(new { url = $"{request.Scheme}://{request.Host}{request.PathBase}/billing/checkout/{id}" });
-    }
-});
-
-app.MapPost("/billing/portal", (HttpRequest request) =>
-{
-    lock (state)
-    {
-        var (session, refusal) = state.LiveSession(request);
-        if (session is null) return refusal!;
-        var id = ServiceState.NewSecret();
-        state.Links[id] = new BillingLink("portal", session.UserId, session.Email, string.Empty);
-        return Results.Ok(new { url = $"{request.Scheme}://{request.Host}{request.PathBase}/billing/portal/{id}" });
-    }
-});
-
-// The pages behind the links: they show what was asked for and take no payment.
-app.MapGet("/billing/{kind}/{id}", (string kind, string id) =>
-{
-    lock (state)
-    {
-        if (!state.Links.TryGetValue(id, out var link) || link.Kind != kind)
-            return Results.NotFound();
-        var plan = state.Plans.TryGetValue(link.UserId, out var current) ? $"plan \"{current.Name}\", active until {current.CurrentPeriodEndUtc:u}" : "no Lightroom plan";
-        var text = link.Kind == "checkout"
-            ? $"Checkout for the Lightroom plan \"{link.Plan}\" for {link.Email} (now: {plan}). This stand-in of the Ralrivo service takes no payment."
-            : $"Billing portal for {link.Email}: {plan}. This stand-in of the Ralrivo service takes no payment.";
-        return Results.Content($"<!DOCTYPE html><html><head><title>Ralrivo billing</title></head><body><p>{System.Net.WebUtility.HtmlEncode(text)}</p></body></html>", "text/html");
-    }
-});
-
-if (!string.IsNullOrEmpty(testControlKey))
-{
-    // Test-only: exists only when the key was given on the command line, and answers only to it.
-    app.MapPost("/test/accounts/paid", (HttpRequest request, PaidRequest? body) =>
-    {
-        if (!CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(request.Headers["X-Test-Control-Key"].ToString()), Encoding.UTF8.GetBytes(testControlKey)))
-            return Problem(403, "TEST_CONTROL_KEY_INVALID", "The test control key is missing or wrong.");
-        if (string.IsNullOrWhiteSpace(body?.Email) || string.IsNullOrWhiteSpace(body.Plan))
-            return Problem(400, "INVALID_REQUEST", "email and plan are required.");
-        lock (state)
+        app.MapPost("/auth/sessions/heartbeat", (HttpRequest request) =>
         {
-            var userId = ServiceState.UserId(body.Email);
-            state.Plans[userId] = new Plan(body.Plan, DateTimeOffset.UtcNow.AddDays(30));
-            return Results.Ok(new { userId });
-        }
-    });
+            lock (state)
+            {
+                var (session, refusal) = state.LiveSession(request);
+                if (session is null) return refusal!;
+                session.LeaseExpiresAtUtc = DateTimeOffset.UtcNow + ServiceState.Lease;
+                return Results.Ok(new { leaseExpiresAtUtc = session.LeaseExpiresAtUtc, heartbeatAfterSeconds = ServiceState.HeartbeatAfterSeconds });
+            }
+        });
+
+        app.MapPost("/auth/sessions/sign-out", (HttpRequest request) =>
+        {
+            lock (state)
+            {
+                // Signing out is allowed for any session this service issued, even one already replaced
+                // or expired; it also ends the remembered login the session came from.
+                if (!state.Sessions.TryGetValue(Bearer(request) ?? string.Empty, out var session))
+                    return Problem(401, "SESSION_EXPIRED", "The session is unknown or has ended.");
+                session.Status = SessionStatus.Ended;
+                state.Grants.Remove(session.GrantId);
+                if (state.ActiveSessions.TryGetValue(session.UserId, out var active) && active == session.SessionId)
+                    state.ActiveSessions.Remove(session.UserId);
+                return Results.NoContent();
+            }
+        });
+
+        app.MapPost("/auth/sessions/refresh", (RefreshRequest? body) =>
+        {
+            lock (state)
+            {
+                if (body is null || string.IsNullOrWhiteSpace(body.PendingRefreshToken) || !state.Grants.TryGetValue(body.RefreshGrantId, out var grant)
+                    || grant.ExpiresAtUtc <= DateTimeOffset.UtcNow || grant.InstallationId != body.InstallationId || grant.Product != body.Product)
+                    return Problem(401, "REFRESH_TOKEN_INVALID", "The remembered login is no longer valid.");
+                // A retry after a lost answer sends the old token with the same pending one, which is
+                // already the current token; it is answered like the first attempt.
+                var retried = body.RefreshToken == grant.PreviousToken && body.PendingRefreshToken == grant.Token;
+                if (body.RefreshToken != grant.Token && !retried)
+                    return Problem(401, "REFRESH_TOKEN_INVALID", "The remembered login is no longer valid.");
+                if (!retried)
+                {
+                    grant.PreviousToken = grant.Token;
+                    grant.Token = body.PendingRefreshToken;
+                }
+
+                return Results.Ok(state.StartSession(grant));
+            }
+        });
+
+        app.MapGet("/lightroom/access", (HttpRequest request) =>
+        {
+            lock (state)
+            {
+                var (session, refusal) = state.LiveSession(request);
+                if (session is null) return refusal!;
+                return state.Plans.TryGetValue(session.UserId, out var plan)
+                    ? Results.Ok(new { isActive = true, plan = plan.Name, status = "active", currentPeriodEndUtc = (DateTimeOffset?)plan.CurrentPeriodEndUtc })
+                    : Results.Ok(new { isActive = false, plan = "", status = "none", currentPeriodEndUtc = (DateTimeOffset?)null });
+            }
+        });
+
+        app.MapPost("/lightroom/catalogs/leave", (HttpRequest request, LeaveRequest? body) =>
+        {
+            lock (state)
+            {
+                var (session, refusal) = state.LiveSession(request);
+                if (session is null) return refusal!;
+                if (body is null || body.Operation is not ("create" or "update") || string.IsNullOrWhiteSpace(body.Folder) || body.PhotoCount is < 1 or > 100000)
+                    return Problem(400, "INVALID_REQUEST", "operation (create or update), folder and a photoCount of 1 to 100,000 are required.");
+                if (!state.Plans.ContainsKey(session.UserId))
+                    return PlanRequired();
+                var leaveId = Guid.NewGuid();
+                state.Leaves[leaveId] = new Leave(session.UserId, body.Operation, body.Folder, body.PhotoCount, DateTimeOffset.UtcNow);
+                return Results.Ok(new { leaveId });
+            }
+        });
+
+        app.MapPost("/lightroom/previews/permit", (HttpRequest request, PermitRequest? body) =>
+        {
+            lock (state)
+            {
+                var (session, refusal) = state.LiveSession(request);
+                if (session is null) return refusal!;
+                if (string.IsNullOrWhiteSpace(body?.CatalogPath))
+                    return Problem(400, "INVALID_REQUEST", "catalogPath is required.");
+                if (!state.Plans.ContainsKey(session.UserId))
+                    return PlanRequired();
+                var permitId = Guid.NewGuid();
+                var expiresAtUtc = DateTimeOffset.UtcNow.AddHours(1);
+                state.Permits[permitId] = new Permit(session.UserId, body.CatalogPath, expiresAtUtc);
+                return Results.Ok(new { permitId, expiresAtUtc });
+            }
+        });
+
+        app.MapPost("/billing/checkout", (HttpRequest request, CheckoutRequest? body) =>
+        {
+            lock (state)
+            {
+                var (session, refusal) = state.LiveSession(request);
+                if (session is null) return refusal!;
+                if (string.IsNullOrWhiteSpace(body?.Plan))
+                    return Problem(400, "INVALID_REQUEST", "plan is required.");
+                var id = ServiceState.NewSecret();
+                state.Links[id] = new BillingLink("checkout", session.UserId, session.Email, body.Plan);
+                return Results.Ok(new { url = $"{request.Scheme}://{request.Host}{request.PathBase}/billing/checkout/{id}" });
+            }
+        });
+
+        app.MapPost("/billing/portal", (HttpRequest request) =>
+        {
+            lock (state)
+            {
+                var (session, refusal) = state.LiveSession(request);
+                if (session is null) return refusal!;
+                var id = ServiceState.NewSecret();
+                state.Links[id] = new BillingLink("portal", session.UserId, session.Email, string.Empty);
+                return Results.Ok(new { url = $"{request.Scheme}://{request.Host}{request.PathBase}/billing/portal/{id}" });
+            }
+        });
+
+        // The pages behind the links: they show what was asked for and take no payment.
+        app.MapGet("/billing/{kind}/{id}", (string kind, string id) =>
+        {
+            lock (state)
+            {
+                if (!state.Links.TryGetValue(id, out var link) || link.Kind != kind)
+                    return Results.NotFound();
+                var plan = state.Plans.TryGetValue(link.UserId, out var current) ? $"plan \"{current.Name}\", active until {current.CurrentPeriodEndUtc:u}" : "no Lightroom plan";
+                var text = link.Kind == "checkout"
+                    ? $"Checkout for the Lightroom plan \"{link.Plan}\" for {link.Email} (now: {plan}). This stand-in of the Ralrivo service takes no payment."
+                    : $"Billing portal for {link.Email}: {plan}. This stand-in of the Ralrivo service takes no payment.";
+                return Results.Content($"<!DOCTYPE html><html><head><title>Ralrivo billing</title></head><body><p>{System.Net.WebUtility.HtmlEncode(text)}</p></body></html>", "text/html");
+            }
+        });
+        return app;
+    }
 }
-
-app.Run();
 
 internal static class Replies
 {
@@ -214,8 +202,6 @@ internal sealed record LeaveRequest(string? Operation, string? Folder, int Photo
 internal sealed record PermitRequest(string? CatalogPath);
 
 internal sealed record CheckoutRequest(string? Plan);
-
-internal sealed record PaidRequest(string? Email, string? Plan);
 
 internal sealed record Plan(string Name, DateTimeOffset CurrentPeriodEndUtc);
 

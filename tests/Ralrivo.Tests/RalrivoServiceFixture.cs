@@ -1,22 +1,19 @@
-using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
 using System.Text;
 using System.Text.Json;
 
 namespace Ralrivo.Tests;
 
 /// <summary>
-/// Runs the Ralrivo service stand-in (stubs/RalrivoService, built with the tests) as its own
-/// process on a free loopback port, with a test control key of its own so that tests can mark an
-/// account paid. Use it as a class fixture; each test should sign in with its own e-mail.
+/// Hosts the Ralrivo service stand-in (stubs/RalrivoService) in the test process on a free
+/// loopback port, so that a test's own call can make an account paid (the stand-in itself answers
+/// every account unpaid). Use it as a class fixture; each test should sign in with its own e-mail.
 /// </summary>
 public sealed class RalrivoServiceFixture : IAsyncLifetime
 {
-    private readonly StringBuilder _output = new();
-    private readonly string _testControlKey = Guid.NewGuid().ToString("N");
-    private Process? _process;
+    private readonly ServiceState _state = new();
+    private WebApplication? _app;
 
     public Uri BaseAddress { get; private set; } = null!;
 
@@ -51,60 +48,23 @@ public sealed class RalrivoServiceFixture : IAsyncLifetime
     /// <summary>
     /// The test-only call that makes an account paid.
     /// </summary>
-    public async Task MarkPaidAsync(string email, string plan = "monthly")
+    public Task MarkPaidAsync(string email, string plan = "monthly")
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, "test/accounts/paid") { Content = JsonContent.Create(new { email, plan }) };
-        request.Headers.Add("X-Test-Control-Key", _testControlKey);
-        using var response = await Http.SendAsync(request);
-        response.EnsureSuccessStatusCode();
+        lock (_state) _state.Plans[ServiceState.UserId(email)] = new Plan(plan, DateTimeOffset.UtcNow.AddDays(30));
+        return Task.CompletedTask;
     }
 
     public async Task InitializeAsync()
     {
-        int port;
-        using (var listener = new TcpListener(IPAddress.Loopback, 0))
-        {
-            listener.Start();
-            port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
-        BaseAddress = new Uri($"http://127.0.0.1:{port}/");
+        _app = RalrivoServiceApp.Build(["--urls", "http://127.0.0.1:0"], _state);
+        await _app.StartAsync();
+        BaseAddress = new Uri(_app.Urls.Single().TrimEnd('/') + "/");
         Http = new HttpClient { BaseAddress = BaseAddress, Timeout = TimeSpan.FromSeconds(10) };
-        var start = new ProcessStartInfo(StandIns.RalrivoService) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (var argument in new[] { "--urls", BaseAddress.AbsoluteUri.TrimEnd('/'), "--test-control-key", _testControlKey })
-            start.ArgumentList.Add(argument);
-        _process = Process.Start(start) ?? throw new InvalidOperationException("The Ralrivo service stand-in did not start.");
-        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-
-        // Ready once it answers anything; an unauthenticated access request gets 401.
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (true)
-        {
-            try
-            {
-                using var response = await Http.GetAsync("lightroom/access");
-                return;
-            }
-            catch (HttpRequestException) when (DateTime.UtcNow < deadline && !_process.HasExited)
-            {
-                await Task.Delay(200);
-            }
-            catch (HttpRequestException exception)
-            {
-                lock (_output) throw new InvalidOperationException("The Ralrivo service stand-in did not come up:\n" + _output, exception);
-            }
-        }
     }
 
     public async Task DisposeAsync()
     {
         Http?.Dispose();
-        if (_process is null) return;
-        if (!_process.HasExited) _process.Kill(entireProcessTree: true);
-        await _process.WaitForExitAsync();
-        _process.Dispose();
+        if (_app is not null) await _app.DisposeAsync();
     }
 }

@@ -16,8 +16,6 @@ internal static class StandIns
 
     public static string HootHoot => Find("HootHoot");
 
-    public static string RalrivoService => Find("RalrivoService");
-
     private static string Find(string name)
     {
         var folder = new DirectoryInfo(AppContext.BaseDirectory);

@@ -134,7 +134,7 @@ public sealed class ImportResultItemViewModel : ViewModelBase
         _ => "KindOther"
     });
 
-    public string SizeText => ByteSizeText.Format(File.Size);
+    public string SizeText => MainWindowViewModel.FormatBytes(File.Size);
 
     public string CaptureTimeText => File.CaptureTime.ToString("yyyy-MM-dd HH:mm:ss");
 

@@ -2990,7 +2990,7 @@ public sealed class MainWindowViewModel : ViewModelBase
     /// Sizes use 1024 steps and at most two decimals. 1536 gives "1.5 KB". Anything at or above
     /// 1024 TB stays in TB, so 2^50 bytes shows as "1024 TB". Negative input shows as 0 B.
     /// </summary>
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         string[] units = ["B", "KB", "MB", "GB", "TB"];
         double value = Math.Max(0, bytes);

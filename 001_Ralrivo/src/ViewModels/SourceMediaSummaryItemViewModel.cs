@@ -23,7 +23,7 @@ public sealed class SourceMediaSummaryItemViewModel(string sourceRootPath, strin
 
     public int AudioCount => _summary.AudioCount;
 
-    public string TotalSizeText => ByteSizeText.Format(_summary.PhotoBytes + _summary.VideoBytes + _summary.AudioBytes);
+    public string TotalSizeText => MainWindowViewModel.FormatBytes(_summary.PhotoBytes + _summary.VideoBytes + _summary.AudioBytes);
 
     public void Update(SourceMediaSummary summary)
     {

@@ -53,8 +53,8 @@ public sealed class StorageDeviceItemViewModel : ViewModelBase
         ? _localization.Format(
             _device.AvailableBytes is null ? "DeviceDetails" : "DeviceDetailsWithFree",
             _localization.Get($"StorageCategory{_device.Category}"),
-            ByteSizeText.Format(totalBytes),
-            ByteSizeText.Format(_device.AvailableBytes ?? 0))
+            MainWindowViewModel.FormatBytes(totalBytes),
+            MainWindowViewModel.FormatBytes(_device.AvailableBytes ?? 0))
         : _localization.Get($"StorageCategory{_device.Category}");
 
     public void RefreshLocalization()

@@ -21,12 +21,6 @@ public static class MediaFileClassifier
         ".wav", ".mp3", ".m4a", ".aac", ".flac", ".aif", ".aiff", ".ogg", ".wma", ".bwf"
     };
 
-    private static readonly HashSet<string> RawExtensions = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ".dng", ".cr2", ".cr3", ".crw", ".nef", ".nrw", ".arw", ".srf", ".sr2", ".raf", ".orf", ".rw2",
-        ".raw", ".pef", ".srw", ".x3f", ".3fr", ".fff", ".iiq", ".mef", ".mos", ".erf", ".kdc", ".dcr", ".rwl", ".gpr"
-    };
-
     /// <summary>
     /// The kind is decided by the extension alone; files of any other extension are not media.
     /// </summary>
@@ -39,6 +33,4 @@ public static class MediaFileClassifier
             : MediaFileKind.Other;
         return kind != MediaFileKind.Other;
     }
-
-    public static bool IsCameraRaw(string path) => RawExtensions.Contains(Path.GetExtension(path));
 }
