@@ -28,7 +28,11 @@ public sealed class AppCoreRulesTests
                 ProxyStorageLocation = HootHootProxyStorageLocation.DaVinciResolve
             };
             await service.SaveAsync(saved);
-            Assert.Equal(saved, await service.LoadAsync());
+            // Loaded at once: the main window takes its saved options before it is shown, so they
+            // don't reopen their dialogs.
+            var loading = service.LoadAsync();
+            Assert.True(loading.IsCompleted);
+            Assert.Equal(saved, await loading);
         }
         finally
         {

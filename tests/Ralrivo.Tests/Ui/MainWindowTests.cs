@@ -204,6 +204,23 @@ public sealed class MainWindowTests
     /// One main window over a temp folder; "configured" saves photo and video workspaces first, so
     /// the window opens on the dashboard.
     /// </summary>
+    [AvaloniaFact]
+    public async Task A_dropped_folder_is_listed_beside_the_cards_and_selected()
+    {
+        using var host = new Host(configured: true);
+        host.Detector.Devices = [Card(host.Temp.Combine("A"), "CARD_A", 32)];
+        await host.StartAsync();
+        var folder = Directory.CreateDirectory(host.Temp.Combine("Dropped")).FullName;
+        var data = new DataObject();
+        data.Set(DataFormats.Files, new[] { (await host.Window.StorageProvider.TryGetFolderFromPathAsync(new Uri(folder)))! });
+
+        host.Window.DragDrop(new Point(50, 50), Avalonia.Input.Raw.RawDragEventType.DragEnter, data, DragDropEffects.Copy);
+        host.Window.DragDrop(new Point(50, 50), Avalonia.Input.Raw.RawDragEventType.Drop, data, DragDropEffects.Copy);
+
+        Assert.Equal([host.Temp.Combine("A"), folder], host.ViewModel.Devices.Select(device => device.RootPath));
+        Assert.Contains(folder, host.ViewModel.SelectedDevices.Select(device => device.RootPath));
+    }
+
     private sealed class Host : IDisposable
     {
         public Host(bool configured = false, bool withPhotoBackup = false)
