@@ -18,7 +18,7 @@ public sealed record PostImportTask(
     public int ExportedCount { get; init; }
 
     /// <summary>
-    /// Failed and every other status besides Pending or Running count as finished.
+    /// Failed and every other status besides Waiting or Running count as finished.
     /// </summary>
     public bool IsFinished => Status is not (PostImportTaskStatus.Waiting or PostImportTaskStatus.Running);
 }

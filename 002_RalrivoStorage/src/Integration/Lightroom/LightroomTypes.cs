@@ -21,8 +21,8 @@ public sealed record LightroomCatalogResult(
     public int TotalPhotoCount { get; init; }
 
     /// <summary>
-    /// True only for Added or Updated; it reads Status alone, not AddedPhotoPaths or the counts, so
-    /// NoChanges and Error always give false.
+    /// True only for Created or Updated; it reads Status alone, not AddedPhotoPaths or the counts, so
+    /// AlreadyExists and Failed always give false.
     /// </summary>
     public bool HasNewPhotos =>
         Status is LightroomCatalogStatus.Created or LightroomCatalogStatus.Updated;
