@@ -2,8 +2,9 @@
 // on this machine. It asks for the account's e-mail in a small window and issues a token that the
 // Ralrivo service stand-in accepts: "stub-entra." + base64url of the UTF-8 JSON
 // { email, oid (a GUID derived from the e-mail), tid: "stub-tenant", exp (unix seconds) }.
+// Like MSAL's token cache, it remembers the accounts it signed in across starts, in a small file
+// in the sign-in folder it is handed; sign-out removes the file.
 // Compiled into the program only with the MSBuild property RalrivoStandIns=true.
-using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -20,12 +21,15 @@ internal sealed class StandInEntraTokenProvider : IEntraTokenProvider
     private static readonly TimeSpan Lifetime = TimeSpan.FromHours(1);
 
     /// <summary>
-    /// Stands in for MSAL's token cache: accounts signed in during this run, by account id.
+    /// Stands in for MSAL's token cache: the e-mail of each signed-in account, by account id.
     /// </summary>
-    private readonly ConcurrentDictionary<string, string> _signedIn = new();
+    private readonly string _cachePath;
+
+    public StandInEntraTokenProvider(string storageDirectory) =>
+        _cachePath = Path.Combine(storageDirectory, "stand-in-accounts.json");
 
     public Task<EntraAccessToken?> GetSilentAsync(string accountId, CancellationToken cancellationToken) =>
-        Task.FromResult(_signedIn.TryGetValue(accountId, out var email) ? Issue(email) : null);
+        Task.FromResult(ReadAccounts().TryGetValue(accountId, out var email) ? Issue(email) : null);
 
     /// <summary>
     /// Null when the user cancels the e-mail window (or the caller's token closes it).
@@ -36,15 +40,23 @@ internal sealed class StandInEntraTokenProvider : IEntraTokenProvider
         if (email is null)
             return null;
         var token = Issue(email);
-        _signedIn[token.AccountId] = email;
+        var accounts = ReadAccounts();
+        accounts[token.AccountId] = email;
+        Directory.CreateDirectory(Path.GetDirectoryName(_cachePath)!);
+        await File.WriteAllTextAsync(_cachePath, JsonSerializer.Serialize(accounts), cancellationToken);
         return token;
     }
 
     public Task ClearAsync(CancellationToken cancellationToken)
     {
-        _signedIn.Clear();
+        File.Delete(_cachePath);
         return Task.CompletedTask;
     }
+
+    private Dictionary<string, string> ReadAccounts() =>
+        File.Exists(_cachePath)
+            ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_cachePath)) ?? []
+            : [];
 
     /// <summary>
     /// The same e-mail (ignoring case) always gives the same account id.

@@ -57,7 +57,7 @@ public sealed class EntraExternalIdAuthenticationService : IEntraAuthenticationS
     public static async Task<EntraExternalIdAuthenticationService> CreateAsync(EntraExternalIdOptions options, CancellationToken cancellationToken)
     {
 #if RALRIVO_STAND_INS
-        IEntraTokenProvider tokens = new StandInEntraTokenProvider();
+        IEntraTokenProvider tokens = new StandInEntraTokenProvider(options.StorageDirectory);
 #else
         IEntraTokenProvider tokens = await MsalEntraTokenProvider.CreateAsync(options, cancellationToken);
 #endif

@@ -19,7 +19,7 @@ public sealed record EntraExternalIdOptions(
     /// Folder holding the installation id, the last signed-in account and the token caches.
     /// </summary>
     public string StorageDirectory { get; init; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalriVo", "Authentication");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "RalriVo", "Authentication");
 
     /// <summary>
     /// RALRIVO_SERVICE_URL is required. RALRIVO_ENTRA_AUTHORITY and RALRIVO_ENTRA_CLIENT_ID are

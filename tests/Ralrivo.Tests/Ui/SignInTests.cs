@@ -184,7 +184,7 @@ public sealed class SignInTests(RalrivoServiceFixture service) : IClassFixture<R
             Localization.SetLanguage("en-US");
             Authentication = new EntraExternalIdAuthenticationService(
                 new EntraExternalIdOptions(null, null, [], service.BaseAddress) { StorageDirectory = _temp.Path },
-                new StandInEntraTokenProvider(),
+                new StandInEntraTokenProvider(_temp.Path),
                 new HttpClient(),
                 heartbeat);
             typeof(App).GetMethod("ShowLoginWindow", BindingFlags.Instance | BindingFlags.NonPublic)!
