@@ -15,7 +15,7 @@ public sealed class FolderLauncherService : IFolderLauncherService
     public void OpenFolder(string folderPath)
     {
         if (string.IsNullOrWhiteSpace(folderPath) || !Directory.Exists(folderPath))
-            throw new DirectoryNotFoundException(folderPath);
+            throw new DirectoryNotFoundException("The folder does not exist.");
 
         Launch(Path.GetFullPath(folderPath));
     }
