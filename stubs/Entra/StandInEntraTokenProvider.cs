@@ -3,7 +3,7 @@
 // Ralrivo service stand-in accepts: "stub-entra." + base64url of the UTF-8 JSON
 // { email, oid (a GUID derived from the e-mail), tid: "stub-tenant", exp (unix seconds) }.
 // Like MSAL's token cache, it remembers the accounts it signed in across starts, in a small file
-// in the sign-in folder it is handed; sign-out removes the file.
+// in the sign-in folder it is handed (made by the authentication service); sign-out removes the file.
 // Compiled into the program only with the MSBuild property RalrivoStandIns=true.
 using System.Security.Cryptography;
 using System.Text;
@@ -42,7 +42,6 @@ internal sealed class StandInEntraTokenProvider : IEntraTokenProvider
         var token = Issue(email);
         var accounts = ReadAccounts();
         accounts[token.AccountId] = email;
-        Directory.CreateDirectory(Path.GetDirectoryName(_cachePath)!);
         await File.WriteAllTextAsync(_cachePath, JsonSerializer.Serialize(accounts), cancellationToken);
         return token;
     }
