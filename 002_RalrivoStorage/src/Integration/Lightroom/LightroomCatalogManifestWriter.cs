@@ -179,7 +179,7 @@ public static class LightroomCatalogManifestWriter
     public static IReadOnlyList<string> ReadPhotoPaths(string catalogPath)
     {using var db=OpenCatalog(catalogPath,false);ValidateCatalog(db);return ReadPaths(db).Select(p=>p.Path).ToArray(); }
     public static string ReadIdentity(string catalogPath)
-    {using var db=OpenCatalog(catalogPath,false);ValidateCatalog(db);return Convert.ToString(Scalar(db,"SELECT value FROM Adobe_variablesTable WHERE name='Adobe_storeProviderID'"),System.Globalization.CultureInfo.InvariantCulture)??throw new InvalidDataException("Catalog identity is missing.");}
+    {using var db=OpenCatalog(catalogPath,false);ValidateCatalog(db);return Convert.ToString(Scalar(db,"SELECT value FROM Adobe_variablesTable WHERE name='Adobe_storeProviderID'"),System.Globalization.CultureInfo.InvariantCulture) is {Length:>0} identity?identity:throw new InvalidDataException("Catalog identity is missing.");}
     /// <summary>
     /// Writes a copy of the source catalog with the photos that are new to it. The source file is
     /// only ever opened read-only.
