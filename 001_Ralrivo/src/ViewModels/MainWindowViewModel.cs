@@ -1339,7 +1339,8 @@ public sealed class MainWindowViewModel : ViewModelBase
             {
                 HasError = true;
                 ErrorText = string.Join(Environment.NewLine,
-                    failedLightroomExports.Select(task => $"{task.FolderPath}: {task.Error}"));
+                    new[] { ErrorText }.Concat(failedLightroomExports.Select(task => $"{task.FolderPath}: {task.Error}"))
+                        .Where(text => !string.IsNullOrEmpty(text)));
             }
             if (result.LightroomCatalogs.Count > 0)
             {
