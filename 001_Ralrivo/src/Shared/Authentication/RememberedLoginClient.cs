@@ -70,7 +70,7 @@ public sealed class RememberedLoginClient
               await Task.Delay(TimeSpan.FromSeconds(Math.Clamp(wait.TotalSeconds,1,10)),ct).ConfigureAwait(false);continue;
             }
             if(response.IsSuccessStatusCode)
-            {
+            { try{
                 using var document=JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
                 var value=document.RootElement;
                 // The reply must echo this grant, user and expiry and carry the pending token as
@@ -78,6 +78,8 @@ public sealed class RememberedLoginClient
                 // replaced.
                 if(value.GetProperty("userId").GetGuid()!=state.UserId||value.GetProperty("refreshGrantId").GetGuid()!=state.GrantId||value.GetProperty("refreshToken").GetString()!=state.PendingToken||value.GetProperty("refreshTokenExpiresAtUtc").GetDateTimeOffset()!=state.ExpiresAt||value.GetProperty("leaseExpiresAtUtc").GetDateTimeOffset()<=DateTimeOffset.UtcNow||value.GetProperty("heartbeatAfterSeconds").GetInt32()<=0||!Guid.TryParse(value.GetProperty("sessionId").GetString(),out var ses)||ses==Guid.Empty||!Guid.TryParse(value.GetProperty("deviceId").GetString(),out var dev)||dev==Guid.Empty||string.IsNullOrWhiteSpace(value.GetProperty("accessToken").GetString())||string.IsNullOrWhiteSpace(value.GetProperty("rootFolderId").GetString()))
                 { response.Dispose(); throw new InvalidDataException("The remembered session response was invalid."); }
+              // A reply that fails to parse, or lacks a field, releases the response as well.
+              }catch{response.Dispose();throw;}
                 // Only after a validated success does the pending token become the current one.
                 Write(state with{Token=state.PendingToken!,PendingToken=null});
             }
